@@ -93,8 +93,13 @@ namespace ShellFrame.Sessions
                     result.ExitCode = result.ErrorLines.Count > 0 ? 1 : 0;
                 }
 
-                CurrentDirectory = _runspace.SessionStateProxy.Path.CurrentFileSystemLocation.ProviderPath;
-                result.CurrentDirectory = CurrentDirectory;
+                // A runspace closed by Dispose has no location to read.
+                if (!IsDisposed)
+                {
+                    CurrentDirectory = _runspace.SessionStateProxy.Path.CurrentFileSystemLocation.ProviderPath;
+                    result.CurrentDirectory = CurrentDirectory;
+                }
+
                 return result;
             }
             finally

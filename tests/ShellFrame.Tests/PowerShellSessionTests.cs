@@ -56,6 +56,18 @@ public class PowerShellSessionTests
     }
 
     [Fact]
+    public async Task DisposeDuringACommandEndsItAsCancelled()
+    {
+        var session = new PowerShellSession(Path.GetTempPath());
+        var running = session.ExecuteAsync("Start-Sleep -Seconds 30", CancellationToken.None);
+        await Task.Delay(200);
+
+        session.Dispose();
+
+        Assert.True((await running.WaitAsync(Timeout)).IsCancelled);
+    }
+
+    [Fact]
     public async Task CompletesACmdletName()
     {
         using var session = new PowerShellSession(Path.GetTempPath());
