@@ -60,7 +60,6 @@ public class PowerShellSessionTests
     {
         var session = new PowerShellSession(Path.GetTempPath());
         var running = session.ExecuteAsync("Start-Sleep -Seconds 30", CancellationToken.None);
-        await Task.Delay(200);
 
         session.Dispose();
 
