@@ -199,6 +199,7 @@ namespace ShellFrame.Sessions
             // Text a command wrote without a line end, such as a prompt, stands before the marker.
             var markerIndex = line.IndexOf(_marker, StringComparison.Ordinal);
             var text = markerIndex < 0 ? line : line.Substring(0, markerIndex);
+            var shown = markerIndex < 0 || text.Length > 0;
             bool finished;
             lock (_sync)
             {
@@ -207,7 +208,7 @@ namespace ShellFrame.Sessions
                     return;
                 }
 
-                if (text.Length > 0 || markerIndex < 0)
+                if (shown)
                 {
                     (kind == OutputKind.Error ? _result?.ErrorLines : _result?.OutputLines)?.Add(text);
                 }
@@ -225,7 +226,7 @@ namespace ShellFrame.Sessions
                 finished = markerIndex >= 0 && _outputDone && _errorDone;
             }
 
-            if (text.Length > 0 || markerIndex < 0)
+            if (shown)
             {
                 RaiseOutput(text, kind);
             }
