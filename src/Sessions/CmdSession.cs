@@ -36,9 +36,7 @@ namespace ShellFrame.Sessions
         {
             if (!TryBeginCommand())
             {
-                var busy = new CommandResult { CurrentDirectory = CurrentDirectory, ExitCode = 1 };
-                busy.ErrorLines.Add("A command is already running.");
-                return busy;
+                return CreateBusyResult();
             }
 
             var completion = new TaskCompletionSource<CommandResult>(TaskCreationOptions.RunContinuationsAsynchronously);

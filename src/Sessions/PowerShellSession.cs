@@ -29,18 +29,17 @@ namespace ShellFrame.Sessions
                 shell.AddCommand("Set-Location").AddParameter("LiteralPath", CurrentDirectory).Invoke();
             }
 
-            CurrentDirectory = _runspace.SessionStateProxy.Path.CurrentFileSystemLocation.ProviderPath;
+            CurrentDirectory = ReadLocation();
         }
 
         public override async Task<CommandResult> ExecuteAsync(string command, CancellationToken cancellationToken)
         {
-            var result = new CommandResult { CurrentDirectory = CurrentDirectory };
             if (!TryBeginCommand())
             {
-                result.ErrorLines.Add("A command is already running.");
-                result.ExitCode = 1;
-                return result;
+                return CreateBusyResult();
             }
+
+            var result = new CommandResult { CurrentDirectory = CurrentDirectory };
 
             try
             {
@@ -96,7 +95,7 @@ namespace ShellFrame.Sessions
                 // A runspace closed by Dispose has no location to read.
                 if (!IsDisposed)
                 {
-                    CurrentDirectory = _runspace.SessionStateProxy.Path.CurrentFileSystemLocation.ProviderPath;
+                    CurrentDirectory = ReadLocation();
                     result.CurrentDirectory = CurrentDirectory;
                 }
 
@@ -131,6 +130,11 @@ namespace ShellFrame.Sessions
         protected override void DisposeManaged()
         {
             _runspace.Dispose();
+        }
+
+        private string ReadLocation()
+        {
+            return _runspace.SessionStateProxy.Path.CurrentFileSystemLocation.ProviderPath;
         }
 
         /// <summary>

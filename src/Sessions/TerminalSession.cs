@@ -89,6 +89,16 @@ namespace ShellFrame.Sessions
             return Interlocked.CompareExchange(ref _busyFlag, 1, 0) == 0;
         }
 
+        /// <summary>
+        /// What ExecuteAsync returns, without running anything, when TryBeginCommand is refused.
+        /// </summary>
+        protected CommandResult CreateBusyResult()
+        {
+            var result = new CommandResult { CurrentDirectory = CurrentDirectory, ExitCode = 1 };
+            result.ErrorLines.Add("A command is already running.");
+            return result;
+        }
+
         protected void EndCommand()
         {
             Volatile.Write(ref _busyFlag, 0);

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
@@ -75,11 +74,12 @@ internal sealed class MainWindow : Window
     private TerminalWorkspace? ActiveWorkspace => (_tabs.SelectedItem as TabItem)?.Content as TerminalWorkspace;
 
     /// <summary>
-    /// New tabs open in the user profile folder; a reopened one in the folder of its snapshot.
+    /// Without a folder the workspace opens in the user profile; a reopened tab passes the folder
+    /// of its snapshot.
     /// </summary>
     private void AddTab(ShellKind shell, string? directory = null)
     {
-        var workspace = new TerminalWorkspace(shell, directory ?? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), MonoFont);
+        var workspace = new TerminalWorkspace(shell, directory, MonoFont);
         var header = new TabHeaderRefs { TitleText = new TextBlock { Text = workspace.TabTitle } };
         workspace.ActivePaneChanged += (sender, e) => header.TitleText.Text = workspace.TabTitle;
 
