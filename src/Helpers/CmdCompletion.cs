@@ -82,7 +82,10 @@ namespace ShellFrame.Helpers
 
                 // Forward slashes are rewritten so "src/ma" completes as "src\main.cs".
                 var cleanToken = token.Replace('/', '\\');
-                var directoryPart = Path.GetDirectoryName(cleanToken) ?? string.Empty;
+                // A drive root such as "C:\" or "C:" has no directory part of its own, so the root
+                // itself, with its backslash, is searched and kept in front of the match.
+                var directoryPart = Path.GetDirectoryName(cleanToken)
+                    ?? (Path.GetPathRoot(cleanToken) ?? string.Empty).TrimEnd('\\') + "\\";
                 var leafPart = Path.GetFileName(cleanToken) ?? string.Empty;
 
                 // Relative parts such as "..\x" resolve against the session directory, or the user
@@ -108,8 +111,8 @@ namespace ShellFrame.Helpers
                     return null;
                 }
 
-                // A token such as "C:" has no directory part, so only the bare entry name comes
-                // back.
+                // A token with a colon but no drive or folder, such as "ab:c", has no directory
+                // part, so only the bare entry name comes back.
                 if (string.IsNullOrWhiteSpace(directoryPart))
                 {
                     return candidateName;
