@@ -46,7 +46,9 @@ public class CmdSessionTests
         Assert.Equal(sub, session.CurrentDirectory);
         lock (streamed)
         {
-            Assert.Equal(new[] { "Standard:hello", "Error:oops" }, streamed);
+            // Each stream is read on its own, so the order between them is not fixed.
+            streamed.Sort(StringComparer.Ordinal);
+            Assert.Equal(new[] { "Error:oops", "Standard:hello" }, streamed);
         }
     }
 
