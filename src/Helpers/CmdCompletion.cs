@@ -146,8 +146,7 @@ namespace ShellFrame.Helpers
                 var dirs = pathValue.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                 for (var i = 0; i < dirs.Length; i++)
                 {
-                    var dir = dirs[i];
-                    CollectFromDirectory(candidates, dir.Trim(), token);
+                    CollectFromDirectory(candidates, dirs[i].Trim(), token);
                 }
 
                 // Alphabetical first match, not PATH order, decides the result.

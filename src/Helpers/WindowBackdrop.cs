@@ -41,8 +41,7 @@ namespace ShellFrame.Helpers
 
         public static void Apply(Window window)
         {
-            var helper = new WindowInteropHelper(window);
-            var hwnd = helper.Handle;
+            var hwnd = new WindowInteropHelper(window).Handle;
             // A window not yet shown has no handle; calls made then do nothing.
             if (hwnd == IntPtr.Zero)
             {
@@ -71,8 +70,7 @@ namespace ShellFrame.Helpers
         /// </summary>
         public static void UpdateWindowRegion(Window window, int cornerRadius)
         {
-            var helper = new WindowInteropHelper(window);
-            var hwnd = helper.Handle;
+            var hwnd = new WindowInteropHelper(window).Handle;
             if (hwnd == IntPtr.Zero)
             {
                 return;
